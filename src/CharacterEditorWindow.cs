@@ -1000,7 +1000,7 @@ internal sealed class CharacterEditorWindow : Window
         // With no search text only the first 24 stains are listed. A search returns up to 80.
         var results = string.IsNullOrWhiteSpace(searchText)
             ? equipmentDataCatalog.Stains.Take(24).ToArray()
-            : equipmentDataCatalog.SearchStains(searchText, maximumResults: 80).ToArray();
+            : equipmentDataCatalog.SearchStains(searchText, limit: 80).ToArray();
 
         if (results.Length == 0 && !string.IsNullOrWhiteSpace(searchText))
             ImGui.TextDisabled("Keine passende Farbe gefunden.");

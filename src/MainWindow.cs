@@ -95,6 +95,9 @@ internal sealed class MainWindow : Window, IDisposable
         if (ImGui.BeginTabItem("Charaktere"))
         {
             DrawCharactersTab();
+            // Drawn inside the tab item that opens it, so OpenPopup and BeginPopupModal share one
+            // ID scope. BeginPopupModal returns false unless the popup is open.
+            DrawDeleteConfirmationPopup();
             ImGui.EndTabItem();
         }
 
@@ -118,9 +121,6 @@ internal sealed class MainWindow : Window, IDisposable
         }
 
         ImGui.EndTabBar();
-        // Drawn after EndTabBar, outside any tab item's Begin/End pair. BeginPopupModal returns
-        // false unless the popup is open, so this draws nothing otherwise.
-        DrawDeleteConfirmationPopup();
     }
 
     private void DrawCharactersTab()
@@ -144,7 +144,7 @@ internal sealed class MainWindow : Window, IDisposable
             {
                 var profile = companionProfileStore.CreateProfile();
                 // A new profile always goes straight to the editor in creation mode.
-                characterEditorWindow.OpenFor(profile.Id, forceCreation: true);
+                characterEditorWindow.OpenFor(profile.Id, isNewProfile: true);
                 profileActionError = string.Empty;
             }
             catch (Exception exception)

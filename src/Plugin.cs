@@ -1,4 +1,5 @@
 using System;
+using Dalamud.Game.Command;
 using Dalamud.Interface.Windowing;
 using Dalamud.IoC;
 using Dalamud.Plugin;
@@ -44,6 +45,60 @@ public sealed class Plugin : IDalamudPlugin, IDisposable
     private readonly CharacterEditorWindow characterEditorWindow;
     private readonly PenumbraIntegration penumbraIntegration;
     private readonly PluginConfiguration configuration;
+
+    /// <summary>
+    /// Without a configured data folder, the companion data lives in the loader's config folder.
+    /// </summary>
+    public Plugin()
+    {
+        this.configuration = PluginInterface.GetPluginConfig() as PluginConfiguration ?? new PluginConfiguration();
+        var configurationDirectory = PluginInterface.ConfigDirectory.FullName;
+        var companionProfileStore = new CompanionProfileStore(
+            configurationDirectory,
+            string.IsNullOrWhiteSpace(this.configuration.CompanionDataDirectory)
+                ? configurationDirectory
+                : this.configuration.CompanionDataDirectory,
+            this.SetCompanionDataDirectory);
+        this.penumbraIntegration = new PenumbraIntegration(PluginInterface, Log);
+        this.actorLifecycle = new ActorLifecycleManager(new WorldActorProvider(ClientState, ObjectTable), ClientState);
+        this.nativeObjectManagerProbe = new NativeObjectManagerProbe(ClientState, ObjectTable);
+        this.characterEditorWindow = new CharacterEditorWindow(
+            companionProfileStore,
+            new PlayerAppearanceSnapshotImporter(ObjectTable),
+            new CharacterDataCatalog(DataManager),
+            new EquipmentDataCatalog(DataManager),
+            this.penumbraIntegration);
+        this.mainWindow = new MainWindow(
+            this.actorLifecycle,
+            this.nativeObjectManagerProbe,
+            companionProfileStore,
+            this.characterEditorWindow,
+            this.configuration,
+            this.SaveConfiguration);
+
+        this.windowSystem.AddWindow(this.mainWindow);
+        this.windowSystem.AddWindow(this.characterEditorWindow);
+        CommandManager.AddHandler(CommandName, new CommandInfo(this.OnCommand)
+        {
+            HelpMessage = "Öffnet oder schließt das Ætheris-Hauptfenster.",
+        });
+        PluginInterface.UiBuilder.Draw += this.windowSystem.Draw;
+        PluginInterface.UiBuilder.OpenMainUi += this.OpenMainWindow;
+    }
+
+    /// <summary>
+    /// Undoes the constructor in reverse order; the actor lifecycle makes its final cleanup last.
+    /// </summary>
+    public void Dispose()
+    {
+        PluginInterface.UiBuilder.OpenMainUi -= this.OpenMainWindow;
+        PluginInterface.UiBuilder.Draw -= this.windowSystem.Draw;
+        CommandManager.RemoveHandler(CommandName);
+        this.windowSystem.RemoveAllWindows();
+        this.mainWindow.Dispose();
+        this.penumbraIntegration.Dispose();
+        this.actorLifecycle.Dispose();
+    }
 
     /// <summary>
     /// Any arguments after the command are ignored, so every call toggles the main window.

@@ -42,7 +42,7 @@ internal sealed class ActorLifecycleManager : IDisposable
             LastMessage = "An Ætheris actor is already registered.";
             return false;
         }
-        if(provider.Availability != ActorProviderAvailability.Ready)
+        if(provider.Availability != ActorProviderAvailability.Available)
         {
             State = ActorLifecycleState.NotCreated;
             LastMessage = provider.StatusMessage;

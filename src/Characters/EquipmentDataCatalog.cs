@@ -271,7 +271,7 @@ internal sealed class EquipmentDataCatalog
         return stains.FirstOrDefault(stain => stain.Id == stainId)?.Name ?? $"Unbekannte Farbe (#{stainId})";
     }
 
-    private static IEnumerable<object> ReadSheet(IDataManager dataManager, string sheetName)
+    internal static IEnumerable<object> ReadSheet(IDataManager dataManager, string sheetName)
     {
         // The row type is looked up under either namespace in every loaded assembly. The first
         // match wins, and finding none throws.
@@ -303,9 +303,9 @@ internal sealed class EquipmentDataCatalog
             : throw new InvalidOperationException("Lumina-Tabelle '" + sheetName + "' kann nicht durchlaufen werden.");
     }
 
-    private static uint ReadRowId(object row) => ReadUnsigned(ReadMember(row, "RowId"));
+    internal static uint ReadRowId(object row) => ReadUnsigned(ReadMember(row, "RowId"));
 
-    private static object? ResolveReference(object? reference)
+    internal static object? ResolveReference(object? reference)
     {
         if (reference is null)
         {
@@ -345,7 +345,7 @@ internal sealed class EquipmentDataCatalog
         (instance.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public) is not null ||
          instance.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public) is not null);
 
-    private static object? ReadMember(object? instance, string name)
+    internal static object? ReadMember(object? instance, string name)
     {
         if (instance is null)
         {
@@ -389,9 +389,9 @@ internal sealed class EquipmentDataCatalog
                0xFF00_0000;
     }
 
-    private static string ReadText(object? value) => value?.ToString()?.Trim() ?? string.Empty;
+    internal static string ReadText(object? value) => value?.ToString()?.Trim() ?? string.Empty;
 
-    private static int ReadInteger(object? value)
+    internal static int ReadInteger(object? value)
     {
         if (value is null)
         {
