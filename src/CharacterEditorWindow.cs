@@ -1172,9 +1172,14 @@ internal sealed class CharacterEditorWindow : Window
         try
         {
             // A new profile already exists in the store while it is edited, so discarding a new
-            // draft removes that stored entry. An existing profile is left untouched.
+            // draft removes that stored entry. An existing profile is left untouched. Creation
+            // selects the new profile, and the store refuses to delete the selected one.
             if (isNewProfile)
+            {
+                if (profileStore.SelectedProfileId == editingProfileId)
+                    profileStore.DeactivateProfile();
                 profileStore.DeleteProfile(editingProfileId);
+            }
 
             // The draft must be cleared before IsOpen is set to false. Otherwise OnClose sees a
             // live draft and reopens the window with the prompt.
