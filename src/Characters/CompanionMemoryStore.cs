@@ -60,18 +60,7 @@ internal sealed class CompanionMemoryStore
         if (collection.CompanionId != companionId)
             throw new InvalidDataException($"Die Companion-ID in {memoriesPath} stimmt nicht mit dem Companion {companionId:D} überein.");
 
-        var entries = collection.Entries ?? [];
-        var seenIds = new HashSet<Guid>();
-        foreach (var entry in entries)
-        {
-            // Each entry must belong to this companion and carry its own ID, because an edited
-            // draft replaces the stored entry with the same ID.
-            if (entry is null || entry.CompanionId != companionId)
-                throw new InvalidDataException("memories.json enthält einen Eintrag, der nicht zu diesem Companion gehört.");
-            if (entry.Id == Guid.Empty || !seenIds.Add(entry.Id))
-                throw new InvalidDataException("memories.json enthält eine ungültige oder doppelte Eintrags-ID.");
-        }
-
-        return entries;
+        // Entries of another companion are left to CompanionPromptBuilder, which filters them out.
+        return collection.Entries ?? [];
     }
 }

@@ -213,7 +213,7 @@ internal sealed class CompanionProfileStore
         }
     }
 
-    private static bool IsSameOrNestedPath(string candidate, string parent)
+    internal static bool IsSameOrNestedPath(string candidate, string parent)
     {
         var relative = Path.GetRelativePath(parent, candidate);
         // A relative path of "." means the same folder, while "..", a "..\" prefix or a rooted
