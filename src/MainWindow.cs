@@ -167,7 +167,8 @@ internal sealed class MainWindow : Window, IDisposable
         }
 
         ImGui.Spacing();
-        foreach (var profile in companionProfileStore.Profiles)
+        // A snapshot: FindProfile below (tooltip, delete) may load a profile and update its summary.
+        foreach (var profile in companionProfileStore.Profiles.ToArray())
         {
             var isSelected = companionProfileStore.SelectedProfileId == profile.Id;
             var availableWidth = ImGui.GetContentRegionAvail().X;
