@@ -1086,8 +1086,11 @@ internal sealed class CharacterEditorWindow : Window
         // captured value when both have the same key.
         foreach (var preservedLabel in draft!.Appearance.LegacyImportedLabels)
             appearance.LegacyImportedLabels.TryAdd(preservedLabel.Key, preservedLabel.Value);
+        appearance.EquipmentSlots = draft.Appearance.EquipmentSlots;
+        appearance.FacewearId = draft.Appearance.FacewearId;
+        appearance.FacewearColorId = draft.Appearance.FacewearColorId;
 
-        // The whole Appearance object is replaced by the captured one.
+        // The Appearance object is replaced by the captured one; equipment and facewear are kept.
         draft.Appearance = appearance;
         draft.TemplateSource = new AppearanceTemplateReference
         {

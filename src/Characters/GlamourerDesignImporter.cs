@@ -99,7 +99,7 @@ internal sealed class GlamourerDesignImporter
     private static int ImportCustomize(JsonElement root, CharacterAppearance appearance)
     {
         if (!root.TryGetProperty("Customize", out var customize) || customize.ValueKind != JsonValueKind.Object) return 0;
-        var values = customize.EnumerateObject().Where(static p => p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("Value", out var v) && v.TryGetInt32(out _)).Select(static p => (p.Name, Value: p.Value.GetProperty("Value").GetInt32())).ToArray();
+        var values = customize.EnumerateObject().Where(static p => p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("Value", out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out _)).Select(static p => (p.Name, Value: p.Value.GetProperty("Value").GetInt32())).ToArray();
         if (values.Length == 0) return 0;
         // Options are cleared only after at least one readable value was found, so an empty or
         // unreadable Customize block leaves the draft's options intact.

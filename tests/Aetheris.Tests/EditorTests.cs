@@ -102,6 +102,8 @@ public sealed class EditorTests
     {
         using var host = new TestHost();
         EditorSession.OpenNew(host);
+        host.Run("click Ausrüstung", "frame", "type equipment_search_Body=baum", "type facewear_search=brille", "frame",
+            "click Baumwollwams  (#3271)", "click Sonnenbrille  (#3)", "frame", "click Charakter", "frame");
         host.Run("click Spieler-Erscheinung einmalig importieren", "frame");
         var frame = host.Frame();
         Assert.Contains("Text: Spieler-Erscheinung wurde als unabhängige Momentaufnahme übernommen.", frame);
@@ -116,6 +118,8 @@ public sealed class EditorTests
         Assert.Equal([50, 2, 1, 1, 1, 1, 0], new[] { "Height", "EyeShape", "SmallIris", "Mouth", "Lipstick", "FacialFeature3", "FacialFeature2" }
             .Select(key => options.GetProperty(key).GetInt32()));
         Assert.Equal("PlayerCharacterSnapshot", saved.GetProperty("templateSource").GetProperty("sourceKind").GetString());
+        Assert.Equal(3271u, saved.GetProperty("appearance").GetProperty("equipmentSlots").GetProperty("Body").GetProperty("itemId").GetUInt32());
+        Assert.Equal(3u, saved.GetProperty("appearance").GetProperty("facewearId").GetUInt32());
     }
 
     [Fact]
@@ -153,7 +157,7 @@ public sealed class EditorTests
             Directory.CreateDirectory(Path.Combine(designs, "Sub"));
             File.WriteAllText(Path.Combine(designs, "a.json"), """
                 {"FileVersion": 1, "Name": "Waldläuferin",
-                 "Customize": {"Race": {"Value": 4}, "Clan": {"Value": 7}, "Gender": {"Value": 1}, "Hairstyle": {"Value": 2}},
+                 "Customize": {"Race": {"Value": 4}, "Clan": {"Value": 7}, "Gender": {"Value": 1}, "Hairstyle": {"Value": 2}, "Wetness": {"Value": false, "Apply": false}},
                  "Equipment": {"Body": {"ItemId": 3272, "Stain": 6, "Stain2": 24}}, "Bonus": {"Glasses": {"BonusId": 2}}}
                 """);
             File.WriteAllText(Path.Combine(designs, "Sub", "b.json"), """{"FileVersion": 2, "Name": "Schmiedin", "Customize": {}, "Equipment": {}}""");
