@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace NormeFen.Aetheris.Characters;
 
@@ -11,15 +10,6 @@ namespace NormeFen.Aetheris.Characters;
 internal sealed class CompanionMemoryStore
 {
     private const int MemorySchemaVersion = 1;
-    /// <summary>
-    /// The same options as CompanionProfileStore, so all Ætheris files share one JSON layout.
-    /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    };
     private readonly Guid companionId;
     private readonly string memoriesPath;
 
@@ -49,7 +39,7 @@ internal sealed class CompanionMemoryStore
         if (!File.Exists(memoriesPath))
             return [];
 
-        var collection = JsonSerializer.Deserialize<CompanionMemoryCollection>(File.ReadAllText(memoriesPath), JsonOptions)
+        var collection = JsonSerializer.Deserialize<CompanionMemoryCollection>(File.ReadAllText(memoriesPath), CompanionProfileStore.JsonOptions)
             ?? throw new InvalidDataException("memories.json ist leer oder ungültig.");
         // A newer schema is refused rather than read, because saving it again would drop fields
         // this version does not know.

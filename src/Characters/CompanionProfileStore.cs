@@ -40,7 +40,7 @@ internal sealed class CompanionProfileStore
     /// The camelCase names must match the keys that the legacy migration reads and writes through
     /// JsonNode, such as "schemaVersion" and "profiles".
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
