@@ -1089,8 +1089,10 @@ internal sealed class CharacterEditorWindow : Window
         appearance.EquipmentSlots = draft.Appearance.EquipmentSlots;
         appearance.FacewearId = draft.Appearance.FacewearId;
         appearance.FacewearColorId = draft.Appearance.FacewearColorId;
+        appearance.CustomColorOverridesHex = draft.Appearance.CustomColorOverridesHex;
 
-        // The Appearance object is replaced by the captured one; equipment and facewear are kept.
+        // The Appearance object is replaced by the captured one; equipment, facewear and hex color
+        // overrides are kept.
         draft.Appearance = appearance;
         draft.TemplateSource = new AppearanceTemplateReference
         {

@@ -146,7 +146,7 @@ internal static class NativeCodeSnapshotReader
         var nestedSites = new[]
         {
             new HelperSite("Storage.Call_17", GetHelperAddress(resolvedHelpers, "Create.InitializeStorage"), 0x17, 0xE8),
-            new HelperSite("Storage.Call_32", GetHelperAddress(resolvedHelpers, "Create.InitializeStorage"), 0x31, 0xE8),
+            new HelperSite("Storage.Call_32", GetHelperAddress(resolvedHelpers, "Create.InitializeStorage"), 0x32, 0xE8),
             new HelperSite("Storage.Call_55", GetHelperAddress(resolvedHelpers, "Create.InitializeStorage"), 0x55, 0xE8),
             new HelperSite("Storage.Call_7B", GetHelperAddress(resolvedHelpers, "Create.InitializeStorage"), 0x7B, 0xE8),
 

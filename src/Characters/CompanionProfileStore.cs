@@ -498,9 +498,6 @@ internal sealed class CompanionProfileStore
             // lists a companion whose folder is already gone.
             SaveIndex();
             SaveConfig();
-            TryDeleteDirectory(GetCompanionDirectory(profileId));
-            StatusMessage = $"Companion '{removedSummary.DisplayName}' wurde gelöscht.";
-            return true;
         }
         catch
         {
@@ -518,6 +515,12 @@ internal sealed class CompanionProfileStore
             }
             throw;
         }
+
+        // The saved index no longer lists the companion, so a folder that is only partly removed
+        // is not rolled back into it.
+        TryDeleteDirectory(GetCompanionDirectory(profileId));
+        StatusMessage = $"Companion '{removedSummary.DisplayName}' wurde gelöscht.";
+        return true;
     }
 
     private void Load()
@@ -626,6 +629,7 @@ internal sealed class CompanionProfileStore
             throw new InvalidDataException("Die bisherige Companion-Datei enthält ungültige IDs.");
 
         var createdDirectories = new List<string>();
+        var configExisted = File.Exists(configPath);
         try
         {
             foreach (var profile in profiles)
@@ -651,7 +655,7 @@ internal sealed class CompanionProfileStore
             summaries.Clear();
             foreach (var directory in createdDirectories) TryDeleteDirectory(directory);
             if (File.Exists(indexPath)) File.Delete(indexPath);
-            if (File.Exists(configPath)) File.Delete(configPath);
+            if (!configExisted && File.Exists(configPath)) File.Delete(configPath);
             throw;
         }
     }

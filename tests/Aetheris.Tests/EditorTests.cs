@@ -102,6 +102,8 @@ public sealed class EditorTests
     {
         using var host = new TestHost();
         EditorSession.OpenNew(host);
+        host.Run("click Spieler-Erscheinung einmalig importieren", "frame", "click Anpassungen", "frame",
+            "type Haarfarbe – Hex=a1b2c3", "frame");
         host.Run("click Ausrüstung", "frame", "type equipment_search_Body=baum", "type facewear_search=brille", "frame",
             "click Baumwollwams  (#3271)", "click Sonnenbrille  (#3)", "frame", "click Charakter", "frame");
         host.Run("click Spieler-Erscheinung einmalig importieren", "frame");
@@ -120,6 +122,7 @@ public sealed class EditorTests
         Assert.Equal("PlayerCharacterSnapshot", saved.GetProperty("templateSource").GetProperty("sourceKind").GetString());
         Assert.Equal(3271u, saved.GetProperty("appearance").GetProperty("equipmentSlots").GetProperty("Body").GetProperty("itemId").GetUInt32());
         Assert.Equal(3u, saved.GetProperty("appearance").GetProperty("facewearId").GetUInt32());
+        Assert.Equal("#A1B2C3", saved.GetProperty("appearance").GetProperty("customColorOverridesHex").GetProperty("HairColor").GetString());
     }
 
     [Fact]
