@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Numerics;
-using Dalamud.Configuration;
-using Dalamud.Game.ClientState.Objects.SubKinds;
-using Dalamud.Interface.Windowing;
-using Dalamud.IoC;
 using Dalamud.Plugin;
 using Dalamud.Plugin.Ipc;
 using Dalamud.Plugin.Services;
-using global::NormeFen.Aetheris.Characters;
 using System.Linq;
 
 namespace NormeFen.Aetheris;
@@ -60,7 +54,7 @@ internal sealed class PenumbraIntegration : IDisposable
     private readonly IPluginLog log;
     private readonly ICallGateSubscriber<Action> initializedSubscriber;
     private readonly ICallGateSubscriber<Action> disposedSubscriber;
-    private readonly System.Collections.Generic.List<PenumbraCollectionOption> collections = new System.Collections.Generic.List<PenumbraCollectionOption>();
+    private readonly List<PenumbraCollectionOption> collections = new List<PenumbraCollectionOption>();
     private bool disposed;
     public string StatusMessage { get; private set; } = "Penumbra wurde noch nicht geprüft.";
     public string ApiVersionText { get; private set; } = "API-Version: unbekannt";
@@ -221,11 +215,4 @@ internal sealed class PenumbraIntegration : IDisposable
 
         collections.Clear();
     }
-}
-
-internal sealed class PluginConfiguration : IPluginConfiguration
-{
-    public int Version { get; set; } = 1;
-    public string CompanionDataDirectory { get; set; } = string.Empty;
-    public string PreviousCompanionDataDirectory { get; set; } = string.Empty;
 }
