@@ -53,7 +53,7 @@ internal sealed class CompanionProfileStore
     /// <summary>
     /// The path is computed on each use, so it follows any change of rootDirectory.
     /// </summary>
-    private string indexPath => Path.Combine(rootDirectory, "list.json");
+    private string IndexPath => Path.Combine(rootDirectory, "list.json");
     private readonly Action<string> saveDataDirectory;
     private readonly List<CompanionProfileSummary> summaries = [];
     private readonly Dictionary<Guid, CompanionProfile> loadedProfiles = [];
@@ -154,16 +154,15 @@ internal sealed class CompanionProfileStore
         }
 
         EnsureWritable();
-        var currentFullDirectory = fullSourceDirectory;
         // The comparison ignores case. The same folder is a no-op and does not change
         // StatusMessage.
-        if (string.Equals(currentFullDirectory, fullTargetDirectory, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(fullSourceDirectory, fullTargetDirectory, StringComparison.OrdinalIgnoreCase))
             return;
 
         // The check runs in both directions, so the copy never reads from its own output or writes
         // into the folder it is copying.
-        if (IsSameOrNestedPath(fullTargetDirectory, currentFullDirectory) ||
-            IsSameOrNestedPath(currentFullDirectory, fullTargetDirectory))
+        if (IsSameOrNestedPath(fullTargetDirectory, fullSourceDirectory) ||
+            IsSameOrNestedPath(fullSourceDirectory, fullTargetDirectory))
         {
             throw new InvalidOperationException("Quell- und Zielordner dürfen nicht ineinander liegen.");
         }
@@ -176,11 +175,11 @@ internal sealed class CompanionProfileStore
 
         try
         {
-            CopyIfExists(Path.Combine(currentFullDirectory, "list.json"), Path.Combine(fullTargetDirectory, "list.json"));
-            CopyIfExists(Path.Combine(currentFullDirectory, LegacyFileName), Path.Combine(fullTargetDirectory, LegacyFileName));
+            CopyIfExists(Path.Combine(fullSourceDirectory, "list.json"), Path.Combine(fullTargetDirectory, "list.json"));
+            CopyIfExists(Path.Combine(fullSourceDirectory, LegacyFileName), Path.Combine(fullTargetDirectory, LegacyFileName));
             // Only GUID-named folders are companion folders. Other folders, and files other than
             // the two index files, stay behind in the source.
-            foreach (var directory in Directory.EnumerateDirectories(currentFullDirectory))
+            foreach (var directory in Directory.EnumerateDirectories(fullSourceDirectory))
             {
                 var name = Path.GetFileName(directory);
                 if (!Guid.TryParse(name, out _)) continue;
@@ -189,7 +188,7 @@ internal sealed class CompanionProfileStore
 
             // Everything is checked byte for byte before the runtime switches to the new root. The
             // source is never deleted, so it remains a fallback.
-            VerifyCopiedData(currentFullDirectory, fullTargetDirectory);
+            VerifyCopiedData(fullSourceDirectory, fullTargetDirectory);
             // The root is switched before the path is persisted, so a failed save can restore the
             // old root in memory.
             rootDirectory = fullTargetDirectory;
@@ -199,7 +198,7 @@ internal sealed class CompanionProfileStore
             }
             catch
             {
-                rootDirectory = currentFullDirectory;
+                rootDirectory = fullSourceDirectory;
                 throw;
             }
             StatusMessage = $"Companion-Daten wurden sicher nach '{fullTargetDirectory}' kopiert und aktiviert. Die bisherige Quelle bleibt vorerst als Rückfallsicherung erhalten; die Plugin-Konfiguration bleibt unter '{configurationDirectory}'.";
@@ -208,7 +207,7 @@ internal sealed class CompanionProfileStore
         {
             // Keep the original files untouched and point the runtime back to them
             // if anything fails during copy/verify/persist.
-            rootDirectory = currentFullDirectory;
+            rootDirectory = fullSourceDirectory;
             throw;
         }
     }
@@ -318,7 +317,7 @@ internal sealed class CompanionProfileStore
             {
                 // Preserve the original creation failure.
             }
-            TryDeleteDirectory(companionDirectory);
+            DeleteDirectoryIfExists(companionDirectory);
             throw;
         }
     }
@@ -518,7 +517,7 @@ internal sealed class CompanionProfileStore
 
         // The saved index no longer lists the companion, so a folder that is only partly removed
         // is not rolled back into it.
-        TryDeleteDirectory(GetCompanionDirectory(profileId));
+        DeleteDirectoryIfExists(GetCompanionDirectory(profileId));
         StatusMessage = $"Companion '{removedSummary.DisplayName}' wurde gelöscht.";
         return true;
     }
@@ -536,7 +535,7 @@ internal sealed class CompanionProfileStore
 
             // No index and no legacy file means a first run, so an empty index and config are
             // written.
-            if (!File.Exists(indexPath))
+            if (!File.Exists(IndexPath))
             {
                 var legacyPath = Path.Combine(rootDirectory, LegacyFileName);
                 if (File.Exists(legacyPath))
@@ -550,7 +549,7 @@ internal sealed class CompanionProfileStore
                 return;
             }
 
-            var index = JsonSerializer.Deserialize<CompanionIndexDocument>(File.ReadAllText(indexPath), JsonOptions)
+            var index = JsonSerializer.Deserialize<CompanionIndexDocument>(File.ReadAllText(IndexPath), JsonOptions)
                 ?? throw new InvalidDataException("list.json ist leer oder ungültig.");
             // A newer schema is refused rather than read, because saving it again would drop
             // fields this version does not know.
@@ -653,8 +652,8 @@ internal sealed class CompanionProfileStore
         catch
         {
             summaries.Clear();
-            foreach (var directory in createdDirectories) TryDeleteDirectory(directory);
-            if (File.Exists(indexPath)) File.Delete(indexPath);
+            foreach (var directory in createdDirectories) DeleteDirectoryIfExists(directory);
+            if (File.Exists(IndexPath)) File.Delete(IndexPath);
             if (!configExisted && File.Exists(configPath)) File.Delete(configPath);
             throw;
         }
@@ -671,7 +670,7 @@ internal sealed class CompanionProfileStore
         foreach (var profile in profiles.OfType<JsonObject>())
         {
             var schemaVersion = profile["schemaVersion"]?.GetValue<int>() ?? 1;
-            if (schemaVersion > 2)
+            if (schemaVersion > CompanionProfile.CurrentSchemaVersion)
                 throw new InvalidDataException($"Companion-Schema {schemaVersion} ist neuer als unterstützt.");
 
             var appearance = profile["appearance"] as JsonObject ?? [];
@@ -702,9 +701,9 @@ internal sealed class CompanionProfileStore
             }
             // A missing bodyTypeId becomes an empty string, which the version 2 layout expects.
             if (appearance["bodyTypeId"] is null) appearance["bodyTypeId"] = string.Empty;
-            profile["schemaVersion"] = 2;
+            profile["schemaVersion"] = CompanionProfile.CurrentSchemaVersion;
         }
-        root["schemaVersion"] = 2;
+        root["schemaVersion"] = LegacyDocumentSchemaVersion;
         return root;
     }
 
@@ -729,7 +728,7 @@ internal sealed class CompanionProfileStore
     private void ValidateProfile(CompanionProfile profile)
     {
         // Only schema 2 is accepted. Migration must run before a profile reaches this point.
-        if (profile.SchemaVersion != 2)
+        if (profile.SchemaVersion != CompanionProfile.CurrentSchemaVersion)
             throw new InvalidDataException($"Companion '{profile.DisplayName}' verwendet ein nicht unterstütztes Schema ({profile.SchemaVersion}).");
         // This fills in missing sections on the passed object itself, so later code can use them
         // without null checks.
@@ -762,7 +761,7 @@ internal sealed class CompanionProfileStore
                 UpdatedAt = item.UpdatedAt,
             }).ToList(),
         };
-        WriteJsonAtomically(indexPath, document);
+        WriteJsonAtomically(IndexPath, document);
     }
 
     private void SaveConfig()
@@ -815,7 +814,7 @@ internal sealed class CompanionProfileStore
         }
     }
 
-    private static void TryDeleteDirectory(string path)
+    private static void DeleteDirectoryIfExists(string path)
     {
         if (Directory.Exists(path)) Directory.Delete(path, recursive: true);
     }
