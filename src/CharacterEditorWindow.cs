@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Uri = System.Uri;
 
 namespace NormeFen.Aetheris;
 

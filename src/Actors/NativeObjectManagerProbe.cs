@@ -212,16 +212,16 @@ internal readonly record struct NativeObjectManagerSnapshot(
     public static NativeObjectManagerSnapshot Unavailable(string message) => new(
         false,
         message,
-        unchecked((nint)0),
         0,
         0,
-        unchecked((nint)0),
+        0,
+        0,
         0,
         0,
         false,
         0,
-        unchecked((nint)0),
-        unchecked((uint)-1),
+        0,
+        uint.MaxValue,
         0,
         0,
         0,
@@ -250,7 +250,7 @@ internal readonly record struct NativeObjectManagerSnapshot(
     public string GlobalPointerMatchText => this.GlobalIndexInRange
         ? (this.GlobalSlotPointer == this.LocalPlayerAddress ? "MATCH" : "MISMATCH")
         : "Index outside 0–818";
-    public string ClientManagerIndexText => this.ClientManagerIndex == unchecked((uint)-1)
+    public string ClientManagerIndexText => this.ClientManagerIndex == uint.MaxValue
         ? "Not mapped by ClientObjectManager (0xFFFFFFFF)"
         : $"{this.ClientManagerIndex} (0x{this.ClientManagerIndex:X8})";
 
