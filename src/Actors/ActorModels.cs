@@ -1,6 +1,4 @@
 using System;
-using System.Text.Json.Serialization;
-using NormeFen.Aetheris.Characters;
 
 namespace NormeFen.Aetheris.Actors;
 

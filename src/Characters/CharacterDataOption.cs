@@ -1,7 +1,3 @@
-using System.Numerics;
-using Dalamud.Interface.Windowing;
-using Dalamud.Plugin.Services;
-
 namespace NormeFen.Aetheris.Characters;
 /// <summary>
 /// Record equality compares id and label ordinally; the constructor does not check either for null.
